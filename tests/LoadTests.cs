@@ -54,5 +54,143 @@ namespace Tests
             Assert.Equal(new Vector2(500, 100), Find<HeartGem>().Position);
             Assert.Equal(10000f, Audio.MusicParams["heart"]);
         }
+
+        [Fact]
+        public void UnloadLeavesThePackRoomStock()
+        {
+            Module.Unload();
+            Load(PackRoom());
+
+            Assert.NotNull(Find<Booster>());
+            Assert.NotNull(Find<CrystalStaticSpinner>());
+            Assert.Null(Find<SecretRelic>());
+            Assert.Null(Find<FrostSpikes>());
+        }
+
+        [Fact]
+        public void OtherLevelSetLoadsStock()
+        {
+            Load(PackRoom(), "other/set/1");
+
+            Assert.NotNull(Find<Booster>());
+            Assert.NotNull(Find<Torch>());
+            Assert.NotNull(Find<LockBlock>());
+            Assert.NotNull(Find<FallingBlock>());
+            Assert.NotNull(Find<RespawnTargetTrigger>());
+            Assert.NotNull(Find<CrystalStaticSpinner>());
+            Assert.Null(Find<DemoMapBlock>());
+            Assert.False(Audio.MusicParams.ContainsKey("heart"));
+        }
+
+        [Fact]
+        public void CSideKeepsItsLockBlock()
+        {
+            Load(PackRoom(), Pack, AreaMode.CSide);
+
+            Assert.True(DemoModule.isCSide);
+            Assert.NotNull(Find<LockBlock>());
+            Assert.NotNull(Find<SecretRelic>());
+        }
+
+        /// <summary>
+        /// Only the first follower of a player already in the level decides.
+        /// </summary>
+        [Theory]
+        [InlineData(true, false)]
+        [InlineData(false, true)]
+        [InlineData(false, false)]
+        public void FirstFollowerDecidesLockHeartAndBarrier(bool key, bool golden)
+        {
+            Level level = Load(Room("a-0"));
+            Player player = Find<Player>();
+            Entity follower = key ? new Key(player.Position, new EntityID("a-0", 9), new Vector2[0]) : new Strawberry(player.Position, golden);
+            level.Add(follower);
+            player.Leader.GainFollower(follower.Get<Follower>());
+            level.Session.LevelData = PackRoom();
+            level.LoadLevel(Player.IntroTypes.Transition, false);
+            Frames(1);
+
+            Assert.Equal(key, Find<LockBlock>() != null);
+            Assert.Equal(!key, Find<HeartGem>() != null);
+            Assert.Equal(!golden, All<InvisibleBarrier>().Any(b => b.Position == new Vector2(600, 0)));
+            Assert.Single(All<Player>());
+        }
+
+        [Fact]
+        public void PackSpinnerLoadsAsFrostSpikesAtItsWorldPlace()
+        {
+            LevelData room = Room("a-2", 320, 0);
+            AddEntity(room, "spinner", 160, 96);
+            Load(room);
+
+            Assert.Equal(new Vector2(480, 96), Assert.Single(All<FrostSpikes>()).Position);
+            Assert.Null(Find<CrystalStaticSpinner>());
+        }
+
+        [Fact]
+        public void PackPlayerHoldsOneCoyoteAndNoWindMover()
+        {
+            Level level = Load(Room());
+            Player player = Find<Player>();
+            player.RemoveSelf();
+            Frames(1);
+            level.Add(player);
+            Frames(1);
+
+            Assert.Single(player.Components.OfType<DemoCoyote>());
+            Assert.Null(player.Get<WindMover>());
+        }
+
+        [Fact]
+        public void PlayerOutsideThePackLosesItsCoyote()
+        {
+            Level level = Load(Room(), "other/set/1");
+            Player player = Find<Player>();
+            Assert.Null(player.Get<DemoCoyote>());
+            player.Add(new DemoCoyote(true, false));
+            player.RemoveSelf();
+            Frames(1);
+            level.Add(player);
+            Frames(1);
+
+            Assert.Null(player.Get<DemoCoyote>());
+            Assert.NotNull(player.Get<WindMover>());
+        }
+
+        [Fact]
+        public void LoadContentBuildsTheRelicSprite()
+        {
+            Sprite sprite = DemoModule.bank.Create("relic");
+            foreach (string id in new[] { "idle_0", "idle_1", "idle_2" })
+            {
+                sprite.Play(id);
+                Assert.Equal(id, sprite.CurrentAnimationID);
+                Assert.NotNull(sprite.Texture);
+            }
+
+            Engine.ContentDirectory = Directory.CreateTempSubdirectory().FullName;
+            Assert.ThrowsAny<Exception>(() => Module.LoadContent(false));
+        }
+
+        [Fact]
+        public void ForTheHackersLogsOneLineUnderHi()
+        {
+            TextWriter stdout = Console.Out;
+            StringWriter log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                AAA_JustOneRequest.ForTheHackers();
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+            }
+
+            string line = Assert.Single(log.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries));
+            Assert.Contains("Hi", line);
+            Assert.Contains("so I won't.I just ask", line);
+            Assert.Contains("Thanks :3Enjoy the look around!", line);
+        }
     }
 }

@@ -79,11 +79,13 @@ namespace Celeste
     public class Strawberry : Entity
     {
         public static ParticleType P_GoldGlow = new ParticleType { Color = Color.Gold, Color2 = Color.LightGoldenrodYellow, LifeMin = 0.8f, LifeMax = 1.2f, SpeedMin = 2f, SpeedMax = 6f };
+        public Follower Follower;
 
         public Strawberry(Vector2 position, bool golden) : base(position)
         {
             Golden = golden;
             Collider = new Hitbox(14f, 14f, -7f, -7f);
+            Add(Follower = new Follower());
         }
 
         public bool Golden { get; private set; }
