@@ -103,10 +103,13 @@ namespace FMOD.Studio
         IMMEDIATE
     }
 
+    /// <summary>
+    /// Each stop is recorded in Stopped (the event's path and the mode), readable afterwards.
+    /// </summary>
     public class EventInstance
     {
+        public static readonly List<(string, STOP_MODE)> Stopped = new List<(string, STOP_MODE)>();
         public string Path;
-        public STOP_MODE? Stopped;
 
         public EventInstance(string path)
         {
@@ -115,7 +118,7 @@ namespace FMOD.Studio
 
         public void stop(STOP_MODE mode)
         {
-            Stopped = mode;
+            Stopped.Add((Path, mode));
         }
     }
 }
