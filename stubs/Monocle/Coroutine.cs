@@ -39,7 +39,13 @@ namespace Monocle
             while (enumerators.Count > 0)
             {
                 IEnumerator now = enumerators.Peek();
-                if (!now.MoveNext())
+                bool running = now.MoveNext();
+                if (enumerators.Count == 0 || enumerators.Peek() != now)
+                {
+                    // Replaced or cancelled while it ran (a state coroutine setting its own state).
+                    return;
+                }
+                if (!running)
                 {
                     enumerators.Pop();
                     continue;
