@@ -21,11 +21,6 @@ namespace Tests
         private const string Rock = "event:/new_content/game/10_farewell/quake_rockbreak";
         private static readonly Type DebrisType = typeof(DemoMapBlock).Assembly.GetType("CelesteDemoHelp.DemoDebris");
 
-        public BlockTests()
-        {
-            EventInstance.Stopped.Clear();
-        }
-
         /// <summary>
         /// A pack room with a 24x16 falling block at (40,160) and these solid tile boxes; the
         /// player stands on the block's top.

@@ -21,11 +21,6 @@ namespace Tests
     {
         private const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
 
-        public EditorTests()
-        {
-            SetStatic(typeof(DemoModule), "windSpeed", 0f);
-        }
-
         private static Rectangle R(int x, int y, int w)
         {
             return new Rectangle(x, y, w, 1);

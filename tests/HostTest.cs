@@ -39,6 +39,7 @@ namespace Tests
             Input.CrouchDash.Pressed = false;
             Draw.Calls.Clear();
             GFX.Drawn.Clear();
+            FMOD.Studio.EventInstance.Stopped.Clear();
             Glitch.Value = 0f;
             Settings.Instance.DisableFlashes = false;
             Everest.Modules.Clear();
@@ -46,6 +47,7 @@ namespace Tests
             SetStatic(typeof(DemoCoyote), "trackArrays", new int[] { 0, 0, 0 });
             SetStatic(typeof(DemoCoyote), "killTimer", 0);
             SetStatic(typeof(FrostSpikes), "hasBeenAdded", false);
+            SetStatic(typeof(DemoModule), "windSpeed", 0f);
             DemoCoyote.Respawned();
             Module.Metadata.Name = "CelesteDemoHelp";
             Module.Metadata.Version = new Version(1, 0, 0);
