@@ -1,6 +1,6 @@
 /*
  * Issue 3's jobs: DemoCoyote's key glitches and music, givekey, the torn key, the crouch gap
- * dash, the key lost after the map editor and the heart music.
+ * dash, the key lost after the map editor and the heart music; issue 10: one glitch a request.
  */
 using Celeste;
 using Celeste.Editor;
@@ -101,6 +101,17 @@ namespace Tests
             RunGlitch();
             player.Leader.LoseFollower(key.Follower);
             Frames(80);
+            Assert.Equal(0f, Audio.MusicParams["track"]);
+        }
+
+        [Fact]
+        public void MusicResetGlitchesOnce()
+        {
+            Spawn();
+            SetStatic(typeof(DemoCoyote), "newTrack", 3);
+            Frames(120);
+
+            Assert.Single(Audio.Played);
             Assert.Equal(0f, Audio.MusicParams["track"]);
         }
 

@@ -94,6 +94,7 @@ namespace CelesteDemoHelp
         {
             // Requests made during a glitch or its 1 s cooldown are dropped, not queued.
             if (instance == null || waitingForGlitch) return;
+            Glitching = waitingForGlitch = true;
             instance.Entity.Add(new Coroutine(GlitchRoutine(changeMusic, track)));
         }
 
