@@ -51,6 +51,7 @@ namespace CelesteDemoHelp
 
         public override void Awake(Scene scene)
         {
+            base.Awake(scene);
             GenerateVisuals();
         }
 
