@@ -147,7 +147,7 @@ namespace Tests
             Player player = Spawn();
             GiveKey(player);
             player.X = 9032;
-            SetStatic(typeof(DemoCoyote), "trackArrays", new[] { 0, 5, 7 });
+            SetStatic(typeof(DemoCoyote), "lastTracks", new[] { 0, 5, 7 });
 
             Start(true, 0.9, 0.1, 0.5 / 9, 5.5 / 9, 7.5 / 9, 2.5 / 9);
             Assert.Equal(2f, Audio.MusicParams["track"]);
@@ -155,7 +155,7 @@ namespace Tests
 
             Start(true, 0.9, 0.1, 2.5 / 9, 0.5 / 9);
             Assert.Equal(0f, Audio.MusicParams["track"]);
-            Assert.Equal(new[] { 7, 2, 0 }, typeof(DemoCoyote).GetField("trackArrays", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null));
+            Assert.Equal(new[] { 7, 2, 0 }, typeof(DemoCoyote).GetField("lastTracks", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null));
         }
 
         [Theory]

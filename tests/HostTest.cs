@@ -44,7 +44,7 @@ namespace Tests
             Settings.Instance.DisableFlashes = false;
             Everest.Modules.Clear();
             SetStatic(typeof(DemoCoyote), "newTrack", 0);
-            SetStatic(typeof(DemoCoyote), "trackArrays", new int[] { 0, 0, 0 });
+            SetStatic(typeof(DemoCoyote), "lastTracks", new int[] { 0, 0, 0 });
             SetStatic(typeof(DemoCoyote), "killTimer", 0);
             SetStatic(typeof(FrostSpikes), "hasBeenAdded", false);
             SetStatic(typeof(DemoModule), "windSpeed", 0f);

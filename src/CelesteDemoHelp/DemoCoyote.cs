@@ -60,7 +60,7 @@ namespace CelesteDemoHelp
         /// Last three randomly chosen tracks, oldest first. They start as zeros, so track 0 cannot
         /// be picked until three picks have pushed those zeros out.
         /// </summary>
-        private static int[] trackArrays = new int[]
+        private static int[] lastTracks = new int[]
         {
             0,0,0
         };
@@ -128,14 +128,14 @@ namespace CelesteDemoHelp
                 while (newTrack < 0)
                 {
                     newTrack = Calc.Random.Next(0, 9);
-                    if (trackArrays.Contains(newTrack)) newTrack = -1;
+                    if (lastTracks.Contains(newTrack)) newTrack = -1;
                 }
 
-                for(int i = 0; i < trackArrays.Length-1; i++)
+                for(int i = 0; i < lastTracks.Length-1; i++)
                 {
-                    trackArrays[i] = trackArrays[i + 1];
+                    lastTracks[i] = lastTracks[i + 1];
                 }
-                trackArrays[trackArrays.Length-1] = newTrack;
+                lastTracks[lastTracks.Length-1] = newTrack;
             }else if(track > 0) newTrack = track; else newTrack = 0;
 
             Audio.SetMusicParam("track", newTrack);
@@ -182,12 +182,12 @@ namespace CelesteDemoHelp
         {
             maddy = entity as Player;
             base.Added(entity);
-            // Replaces the player state machine's coroutine for state 2 in its private array, so
-            // each later entry into that state runs ContinueDashing.
-            FieldInfo crs = typeof(StateMachine).GetField("coroutines", BindingFlags.NonPublic | BindingFlags.Instance);
-            Func<IEnumerator>[] ienums = crs.GetValue(maddy.StateMachine) as Func<IEnumerator>[];
-            dashinitial = ienums[2]();
-            ienums[2] = ContinueDashing;
+            // Replaces the player state machine's coroutine for the dash state in its private
+            // array, so each later entry into that state runs ContinueDashing.
+            FieldInfo coroutinesField = typeof(StateMachine).GetField("coroutines", BindingFlags.NonPublic | BindingFlags.Instance);
+            Func<IEnumerator>[] coroutines = coroutinesField.GetValue(maddy.StateMachine) as Func<IEnumerator>[];
+            dashinitial = coroutines[Player.StDash]();
+            coroutines[Player.StDash] = ContinueDashing;
         }
 
         /// <summary>
@@ -257,8 +257,7 @@ namespace CelesteDemoHelp
                         {
                             maddy.Leader.LoseFollower(f);
                             f.Entity.RemoveSelf();
-                            Key k = f.Entity as Key;
-                            k.RegisterUsed();
+                            (f.Entity as Key).RegisterUsed();
                             // The lock block is swapped for an invisible barrier of the same
                             // bounds, so the path stays closed after the key is consumed.
                             LockBlock lb = Scene.Tracker.GetEntity<LockBlock>();
@@ -294,8 +293,8 @@ namespace CelesteDemoHelp
             Rectangle ctb = maddy.Collider.Bounds;
             try
             {
-                // A collider height of 6 or less marks the short crouched hitbox while in state 2.
-                if ((maddy.StateMachine as StateMachine).State == 2 && ctb.Height <= 6)
+                // A collider height of 6 or less marks the short crouched hitbox while dashing.
+                if (maddy.StateMachine.State == Player.StDash && ctb.Height <= 6)
                 {
                     int originalHeight = ctb.Height;
 
@@ -334,8 +333,8 @@ namespace CelesteDemoHelp
             // distance to its right minus 50, clamped to 0..500; 300 pixels gives 250.
             if(Scene.Tracker.GetEntity<HeartGem>() != null && Scene.Tracker.GetEntity<HeartGem>().X < 0f)
             {
-                HeartGem HG = Scene.Tracker.GetEntity<HeartGem>();
-                Audio.SetMusicParam("heart", Calc.Clamp(Entity.Position.X - HG.Position.X - 50f, 0f, 500f));
+                HeartGem gem = Scene.Tracker.GetEntity<HeartGem>();
+                Audio.SetMusicParam("heart", Calc.Clamp(Entity.Position.X - gem.Position.X - 50f, 0f, 500f));
             }
 
             if(addLater.Count > 0)
