@@ -69,8 +69,6 @@ namespace CelesteDemoHelp
 
         public override void Load()
         {
-            List<string> sprites = new List<string>();
-
             HitboxFixer.Load();
             
             Everest.Events.Level.OnLoadLevel += LoadLevel;
@@ -101,11 +99,9 @@ namespace CelesteDemoHelp
         {
             if (data.Hit is DemoMapBlock block && self.Height <= 7 && self.Speed.X != 0)
             {
-                DemoMapBlock demoBlock = data.Hit as DemoMapBlock;
-
-                if (self.Bottom - 8f < demoBlock.Top)
+                if (self.Bottom - 8f < block.Top)
                 {
-                    self.Bottom = demoBlock.Top;
+                    self.Bottom = block.Top;
                 }
             }
             else
@@ -129,7 +125,7 @@ namespace CelesteDemoHelp
                 int tearKeySize = Calc.Random.Next(2, 5);
                 for (int i = 0; i < image.Height; i += tearKeySize)
                 {
-                    image.Position = pos + new Vector2((float)Calc.Random.Next(-2, 3), 0);
+                    image.Position = pos + new Vector2(Calc.Random.Next(-2, 3), 0);
                     image.FlipX = Calc.Chance(Calc.Random, 0.5f);
                     image.DrawSubrect(Vector2.UnitY * i, new Rectangle(0, i, (int)image.Width, tearKeySize));
                 }
@@ -527,7 +523,7 @@ namespace CelesteDemoHelp
                     }
                 }
             }
-            else if (!isBlizzard)
+            else
             {
                 if (obj.Get<DemoCoyote>() != null)
                     obj.Get<DemoCoyote>().RemoveSelf();
@@ -606,21 +602,21 @@ namespace CelesteDemoHelp
                     else if (entity is HeartGem && entity.Position.X > 400)
                     {
                         // Forces heart pickup cutscene to not happen on outside route
-                        bool noKey = false;
+                        bool hasKey = false;
 
                         if (level.Tracker.GetEntity<Player>() != null)
                         {
                             foreach (Follower follower in level.Tracker.GetEntity<Player>().Leader.Followers)
                             {
                                 if (follower.Entity is Key)
-                                    noKey = true;
+                                    hasKey = true;
                                 break;
                             }
                         }
 
                         // The heart gem right of x = 400 is removed when the first follower is a
                         // Key.
-                        if (noKey)
+                        if (hasKey)
                             entity.RemoveSelf();
                     }
                     // Remove invisible barriers while carrying a golden strawberry
