@@ -111,7 +111,7 @@ namespace CelesteDemoHelp {
         /// </summary>
         private bool SolidCheck(Vector2 position) {
             Rectangle rectangle = new Rectangle((int)position.X, (int)position.Y, 8, 8);
-            foreach (Solid solid in base.Scene.CollideAll<Solid>(rectangle)) {
+            foreach (Solid solid in Scene.CollideAll<Solid>(rectangle)) {
                 if (solid is SolidTiles || solid is DemoMapBlock) {
                     return true;
                 }
@@ -247,28 +247,28 @@ namespace CelesteDemoHelp {
             /// Emits two triangles. The normal is (start - end) turned a quarter, (x,y) to (y,-x),
             /// with depth as Z, then normalised; start (0,0), end (10,0) gives (0,1,0) when depth
             /// is 0, and thickness 2 offsets each end by 1. normalEnd is scaled from the unit
-            /// normal before Normal is. A zero thickness drops one triangle, leaving a taper to a
-            /// point.
+            /// normal before normal itself is. A zero thickness drops one triangle, leaving a taper
+            /// to a point.
             /// </summary>
             private void AddLine(List<VertexPositionColor> list, Vector3 start, Vector3 end, Color colorStart, Color colorEnd, float thicknessStart, float thicknessEnd) {
-                Vector3 Normal = start - end;
-                Normal.Z = Normal.X;
-                Normal.X = Normal.Y;
-                Normal.Y = -Normal.Z;
-                Normal.Z = depth;
-                Normal = Calc.SafeNormalize(Normal);
+                Vector3 normal = start - end;
+                normal.Z = normal.X;
+                normal.X = normal.Y;
+                normal.Y = -normal.Z;
+                normal.Z = depth;
+                normal = Calc.SafeNormalize(normal);
 
-                Vector3 normalEnd = Normal * thicknessEnd / 2f;
-                Normal *= thicknessStart / 2f;
+                Vector3 normalEnd = normal * thicknessEnd / 2f;
+                normal *= thicknessStart / 2f;
                 normalEnd.Z = 0f;
 
                 if (thicknessStart != 0f) {
-                    list.Add(new VertexPositionColor(start + Normal, colorStart));
-                    list.Add(new VertexPositionColor(start - Normal, colorStart));
+                    list.Add(new VertexPositionColor(start + normal, colorStart));
+                    list.Add(new VertexPositionColor(start - normal, colorStart));
                     list.Add(new VertexPositionColor(end - normalEnd, colorEnd));
                 }
                 if (thicknessEnd != 0f) {
-                    list.Add(new VertexPositionColor(start + Normal, colorStart));
+                    list.Add(new VertexPositionColor(start + normal, colorStart));
                     list.Add(new VertexPositionColor(end + normalEnd, colorEnd));
                     list.Add(new VertexPositionColor(end - normalEnd, colorEnd));
                 }
@@ -291,10 +291,10 @@ namespace CelesteDemoHelp {
                     List<VertexPositionColor> list = new List<VertexPositionColor>();
                     foreach (var point in points) {
                         Vector3 start = new Vector3(point.Position, 0f);
-                        foreach (var connections in point.Connections) {
+                        foreach (var connection in point.Connections) {
 
                             // Each link is drawn from both its points to the midpoint.
-                            Vector3 end = new Vector3((point.Position + connections.Position) / 2f, 0f);
+                            Vector3 end = new Vector3((point.Position + connection.Position) / 2f, 0f);
 
                             // Seeding from the midpoint gives both halves of a link the same
                             // draws.
@@ -303,29 +303,29 @@ namespace CelesteDemoHelp {
                             randomUnused = Calc.Random.Next();
 
                             // Base line
-                            bool diagonal = Vector2.DistanceSquared(point.Position, connections.Position) > 256f && 
-                                (point.Position.X == connections.Position.X || point.Position.Y == connections.Position.Y);
-                            // The flag named diagonal is true only for links longer than 16 px
-                            // sharing an X or Y; they get 1 px lines and fewer, half-length pips.
-                            AddLine(list, start, end, colorGlow, colorExtra, diagonal ? 1 : 2, diagonal ? 1 : 2);
+                            bool longStraight = Vector2.DistanceSquared(point.Position, connection.Position) > 256f && 
+                                (point.Position.X == connection.Position.X || point.Position.Y == connection.Position.Y);
+                            // Links longer than 16 px sharing an X or Y get 1 px lines and fewer,
+                            // half-length pips.
+                            AddLine(list, start, end, colorGlow, colorExtra, longStraight ? 1 : 2, longStraight ? 1 : 2);
 
                             // Pips
-                            float gap = diagonal ? 1f / 3f : 1f / 6f;
+                            float gap = longStraight ? 1f / 3f : 1f / 6f;
                             // Pips point across the link. Gap 1/6 places four, near 0.27, 0.43,
                             // 0.60 and 0.77 of the whole link; gap 1/3 places two, near 0.43 and
                             // 0.77. Each is jittered by up to ±gap.
-                            float direction = Calc.Angle(point.Position - connections.Position) + (float)Math.PI / 2f;
-                            end = new Vector3(connections.Position, 0f);
-                            for (float num4 = gap + 0.1f; num4 < 0.8f; num4 += gap) {
-                                Vector3 pos = Vector3.Lerp(start, end, num4 + (Calc.NextFloat(Calc.Random, gap * 2f) - gap));
+                            float direction = Calc.Angle(point.Position - connection.Position) + (float)Math.PI / 2f;
+                            end = new Vector3(connection.Position, 0f);
+                            for (float along = gap + 0.1f; along < 0.8f; along += gap) {
+                                Vector3 pos = Vector3.Lerp(start, end, along + (Calc.NextFloat(Calc.Random, gap * 2f) - gap));
                                 // Angle jitter up to ±π/8; length 8 with a 10% chance on spiky
                                 // points, else 3 to 9.
                                 Vector3 extra = new Vector3(Calc.AngleToVector(direction + (Calc.NextFloat(Calc.Random, (float)Math.PI) - (float)Math.PI / 2f) / 4f, 
                                     (point.Spiky && Calc.Chance(Calc.Random, 0.1f) ? 8f : Calc.NextFloat(Calc.Random, 6f) + 3f)), 0f);
-                                if (diagonal)
+                                if (longStraight)
                                     extra *= 0.5f;
                                 extra += pos;
-                                AddLine(list, pos, extra + Vector3.UnitZ * 0.01f, colorExtra, colorIce, diagonal ? 1 : 2, 0.5f);
+                                AddLine(list, pos, extra + Vector3.UnitZ * 0.01f, colorExtra, colorIce, longStraight ? 1 : 2, 0.5f);
                             }
                             Calc.PopRandom();
                         }
@@ -335,16 +335,16 @@ namespace CelesteDemoHelp {
                         // Steps by 2π/3; the 0.03 tolerance also admits about 2π, giving four
                         // spokes, the last sharing the first's base direction with its own jitter
                         // of up to ±π/9.
-                        for (float num7 = 0f; num7 < (float)Math.PI * 2f + 0.03f; num7 += (float)Math.PI / 1.5f) {
-                            Vector3 end = start + new Vector3(Calc.AngleToVector(num7 + (Calc.NextFloat(Calc.Random, (float)Math.PI / 1.5f) - (float)Math.PI / 3f) / 3f, 
+                        for (float spokeAngle = 0f; spokeAngle < (float)Math.PI * 2f + 0.03f; spokeAngle += (float)Math.PI / 1.5f) {
+                            Vector3 end = start + new Vector3(Calc.AngleToVector(spokeAngle + (Calc.NextFloat(Calc.Random, (float)Math.PI / 1.5f) - (float)Math.PI / 3f) / 3f, 
                                 Calc.Chance(Calc.Random, 0.1f) ? 2.1f : Calc.Range(Calc.Random, 1, point.Spiky ? 2 : 1)), 0f);
 
                             AddLine(list, start + Vector3.UnitZ * 0.03f, end + Vector3.UnitZ * 0.02f, colorExtra, colorMain);
 
                             // Three branches at -π/4, 0 and π/4 off the spoke, jittered up to
                             // ±π/24.
-                            for (float num8 = -(float)Math.PI / 4f; num8 <= (float)Math.PI / 4f + 0.03f; num8 += (float)Math.PI / 4f) {
-                                Vector3 end2 = end + new Vector3(Calc.AngleToVector(num7 + num8 + (Calc.NextFloat(Calc.Random, (float)Math.PI / 4f) -  (float)Math.PI / 8f) / 3f, 
+                            for (float branchAngle = -(float)Math.PI / 4f; branchAngle <= (float)Math.PI / 4f + 0.03f; branchAngle += (float)Math.PI / 4f) {
+                                Vector3 end2 = end + new Vector3(Calc.AngleToVector(spokeAngle + branchAngle + (Calc.NextFloat(Calc.Random, (float)Math.PI / 4f) -  (float)Math.PI / 8f) / 3f, 
                                     (point.Spiky ? Calc.Range(Calc.Random, 6, 8) : 4)), 0f);
                                 AddLine(list, end + Vector3.UnitZ * 0.02f, end2 + Vector3.UnitZ * 0.01f, colorMain, colorIce, 2f, 0.5f);
                             }
@@ -353,25 +353,24 @@ namespace CelesteDemoHelp {
                     }
                     visualPoints = list.ToArray();
                     visualColor = new Color[list.Count];
-                    for (int o = 0; o < visualPoints.Length; o++) {
-                        visualColor[o] = list[o].Color;
+                    for (int i = 0; i < visualPoints.Length; i++) {
+                        visualColor[i] = list[i].Color;
                     }
                     dirty = false;
                 }
-                int num;
                 // The sprite batch is ended around the raw vertex draws and restarted after.
                 GameplayRenderer.End();
-                for (num = 0; num < visualPoints.Length; num++) {
+                for (int i = 0; i < visualPoints.Length; i++) {
                     // Black copies shifted 1 px in four directions form an outline under the
                     // coloured mesh.
-                    visualPoints[num].Color = Color.Black;
+                    visualPoints[i].Color = Color.Black;
                 }
                 GFX.DrawVertices(SceneAs<Level>().Camera.Matrix * Matrix.CreateTranslation(1f, 0f, 0f), visualPoints, visualPoints.Length, null, null);
                 GFX.DrawVertices(SceneAs<Level>().Camera.Matrix * Matrix.CreateTranslation(-1f, 0f, 0f), visualPoints, visualPoints.Length, null, null);
                 GFX.DrawVertices(SceneAs<Level>().Camera.Matrix * Matrix.CreateTranslation(0f, 1f, 0f), visualPoints, visualPoints.Length, null, null);
                 GFX.DrawVertices(SceneAs<Level>().Camera.Matrix * Matrix.CreateTranslation(0f, -1f, 0f), visualPoints, visualPoints.Length, null, null);
-                for (num = 0; num < visualPoints.Length; num++) {
-                    visualPoints[num].Color = visualColor[num];
+                for (int i = 0; i < visualPoints.Length; i++) {
+                    visualPoints[i].Color = visualColor[i];
                 }
                 GFX.DrawVertices(SceneAs<Level>().Camera.Matrix * Matrix.CreateTranslation(0f, 0f, 0.0001f), visualPoints, visualPoints.Length, null, null);
                 GameplayRenderer.Begin();
