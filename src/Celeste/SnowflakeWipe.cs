@@ -169,18 +169,18 @@ namespace Celeste
         {
             // Gives a 0-to-1 progress for both directions, so wiping out plays the wipe-in frames
             // in reverse.
-            float num = !WipeIn? 1f-Percent: Percent;
+            float progress = !WipeIn? 1f-Percent: Percent;
             // Blend factor stays 0 until progress 0.5 and reaches 1 at the end; at progress 0.75
             // it is 0.5.
-            float at = Calc.ClampedMap(num, 0.5f, 1f);
+            float at = Calc.ClampedMap(progress, 0.5f, 1f);
             // Grows from 0 at progress 0.25 to 3 at progress 1; at 0.5 it is exactly 1. Below
             // 0.25, every point from index 7 up collapses onto the centre.
-            float m = Calc.ClampedMap(num, 0.25f, 1f, 0f, 3f);
+            float m = Calc.ClampedMap(progress, 0.25f, 1f, 0f, 3f);
             for(int i = 0; i < vertex.Length; i++)
             {
-                int num2 = faces[i];
-                vertex[i].Position = Vector3.Lerp(closed[num2], open[num2], at);
-                if(num2 >= 7)
+                int index = faces[i];
+                vertex[i].Position = Vector3.Lerp(closed[index], open[index], at);
+                if(index >= 7)
                 {
                     vertex[i].Position *= m;
                 }
