@@ -128,9 +128,9 @@ namespace CelesteDemoHelp {
             // px/s². The loop ends only at exactly zero speed within 2 px. Once the gem moves up,
             // the target becomes 24 px above the relic.
             while (speed != 0 || Math.Abs(restPosition.Y - gem.Position.Y) > 2f) {
-                speed += (restPosition.Y - gem.Position.Y) * Monocle.Engine.DeltaTime * 2f;
-                speed = Calc.Approach(speed, 0f, 40f * Monocle.Engine.DeltaTime);
-                gem.Position.Y += speed * Monocle.Engine.DeltaTime;
+                speed += (restPosition.Y - gem.Position.Y) * Engine.DeltaTime * 2f;
+                speed = Calc.Approach(speed, 0f, 40f * Engine.DeltaTime);
+                gem.Position.Y += speed * Engine.DeltaTime;
                 if (speed < 0)
                     restPosition = Position - new Vector2(0, 24);
                 yield return null;
@@ -142,8 +142,7 @@ namespace CelesteDemoHelp {
             base.Update();
             // Every 0.06 s each relic emits one particle within 15 px of it.
             if (!Scene.OnInterval(0.06f)) return;
-            int i;
-            for (i = 0; i < 3; i++) {
+            for (int i = 0; i < 3; i++) {
                 SceneAs<Level>().ParticlesFG.Emit(P_Relics[i], sprites[i].RenderPosition + Calc.Range(Calc.Random, -Vector2.One * 15f, Vector2.One * 15f));
             }
         }
