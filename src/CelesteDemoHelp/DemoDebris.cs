@@ -114,7 +114,7 @@ namespace CelesteDemoHelp
 
             // Time factor is 1 at age 0, 0 at 1.5 and 1 again at 3. After the 0.9 scale and 0.25
             // offset it is 0.65 at age 0, 0.2 at 0.75, and the 0.005 floor from about 1.08 on.
-            float calcFactor = (float) Math.Abs(age-(1.5f))/1.5f;
+            float calcFactor = Math.Abs(age-1.5f)/1.5f;
 
             calcFactor = Calc.Clamp(calcFactor * 0.9f - 0.25f, 0.005f, 1);
             calcFactor *= Engine.DeltaTime;

@@ -61,9 +61,9 @@ namespace CelesteDemoHelp
             // Skips the check while a break cycle is still running, so landing again cannot start
             // a second one.
             if (breakSpawnRoutine != null && breakSpawnRoutine.Active) return;
-            Player entity = Scene.Tracker.GetEntity<Player>();
+            Player player = Scene.Tracker.GetEntity<Player>();
             // A player moving upward through the block does not trigger it.
-            if(HasPlayerOnTop() && entity.Speed.Y >= 0f)
+            if(HasPlayerOnTop() && player.Speed.Y >= 0f)
             {
                 Add(breakSpawnRoutine = new Coroutine(SpawnRoutine()));
             }
@@ -132,9 +132,9 @@ namespace CelesteDemoHelp
             // Seeding from the position gives each block the same tiles every time it is built,
             // and PopRandom restores the shared random state afterwards.
             Calc.PushRandom((int)(Position.X + Position.Y) + 21227);
-            TileGrid te = GFX.FGAutotiler.GenerateBox('o', (int)(Width / 8f), (int)(Height / 8f)).TileGrid;
-            Add(te);
-            Add(new TileInterceptor(te, true));
+            TileGrid tiles = GFX.FGAutotiler.GenerateBox('o', (int)(Width / 8f), (int)(Height / 8f)).TileGrid;
+            Add(tiles);
+            Add(new TileInterceptor(tiles, true));
             Add(new LightOcclude(1f));
             Calc.PopRandom();
         }
