@@ -19,17 +19,17 @@ namespace CelesteDemoHelp {
         private static bool drawingHitboxes = false;
         public static void Load() {
 
-            On.Monocle.Entity.DebugRender += EntityListOnDebugRender;
+            On.Monocle.Entity.DebugRender += EntityOnDebugRender;
             On.Monocle.Draw.Circle_Vector2_float_Color_int += ModDrawCircle;
         }
         public static void Unload() {
-            On.Monocle.Entity.DebugRender -= EntityListOnDebugRender;
+            On.Monocle.Entity.DebugRender -= EntityOnDebugRender;
             On.Monocle.Draw.Circle_Vector2_float_Color_int -= ModDrawCircle;
         }
 
         /// <summary>
         /// Needs CelesteTAS 3.0 or newer with ShowHitboxes on; the settings read sits in
-        /// hasSettings so it is reached only after the dependency check passes.
+        /// ShowHitboxes so it is reached only after the dependency check passes.
         /// </summary>
         private static bool CheckSettings() {
             if (Celeste.Mod.Everest.Loader.DependencyLoaded(
@@ -38,14 +38,14 @@ namespace CelesteDemoHelp {
                     Version = new Version(3, 0)
                 })
             )
-                return hasSettings();
+                return ShowHitboxes();
             return false;
         }
-        private static bool hasSettings() {
+        private static bool ShowHitboxes() {
             return CelesteTasModule.Settings.ShowHitboxes;
         }
 
-        private static void EntityListOnDebugRender(On.Monocle.Entity.orig_DebugRender orig, Entity self, Camera camera) {
+        private static void EntityOnDebugRender(On.Monocle.Entity.orig_DebugRender orig, Entity self, Camera camera) {
             var player = Engine.Scene.Tracker.GetEntity<Celeste.Player>();
             if (self is FrostSpikes && player != null && player.Height <= 6f)
                 drawingHitboxes = true;
